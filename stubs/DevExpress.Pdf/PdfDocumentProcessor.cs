@@ -87,19 +87,18 @@ namespace DevExpress.Pdf
         /// </summary>
         public void Print(PdfPrinterSettings settings)
         {
+            Func<PdfPage, bool> landscape = page => settings.PageOrientation == PdfPrintPageOrientation.Landscape
+                || (settings.PageOrientation == PdfPrintPageOrientation.Auto && page.MediaBox.Width > page.MediaBox.Height);
             using (var print = new PrintDocument())
             using (var font = new Font(FontFamily.GenericSansSerif, 10))
             {
                 print.PrinterSettings = settings.Settings;
                 print.DefaultPageSettings = settings.Settings.DefaultPageSettings;
+                // Mono takes the orientation of the whole job from the default page settings.
+                print.DefaultPageSettings.Landscape = landscape(Document.Pages[0]);
                 print.PrintController = new StandardPrintController();
                 int index = 0;
-                print.QueryPageSettings += (s, e) =>
-                {
-                    var page = Document.Pages[index];
-                    e.PageSettings.Landscape = settings.PageOrientation == PdfPrintPageOrientation.Landscape
-                        || (settings.PageOrientation == PdfPrintPageOrientation.Auto && page.MediaBox.Width > page.MediaBox.Height);
-                };
+                print.QueryPageSettings += (s, e) => e.PageSettings.Landscape = landscape(Document.Pages[index]);
                 print.PrintPage += (s, e) =>
                 {
                     e.Graphics.DrawString(Document.Pages[index].Text, font, Brushes.Black, e.MarginBounds);
