@@ -35,6 +35,8 @@ namespace braneTra.DirectPrinting.Tests
             var exe = Path.Combine(Root, "stubs", "ReportServer", "bin", Bin.Parent.Name, "net48", "ReportServer.exe");
             server = Process.Start(new ProcessStartInfo("mono", exe + " " + port) { UseShellExecute = false, RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
+            // Keeps reading, so the server never blocks on a full pipe.
+            server.StandardOutput.ReadToEndAsync();
             BaseUrl = "http://127.0.0.1:" + port + "/";
         }
 
