@@ -197,8 +197,9 @@ namespace braneTra.DirectPrinting.Tests
         {
             var empty = Guid.NewGuid().ToString();
             Run(Request(empty, null, Criteria(), isRaw: true));
-            Assert.False((bool)Notice(empty)["Success"]);
-            Assert.Equal("No data", (string)Notice(empty)["Message"]);
+            var notice = Notice(empty);
+            Assert.False((bool)notice["Success"]);
+            Assert.Equal("No data", (string)notice["Message"]);
 
             var unknown = Guid.NewGuid().ToString();
             Run(Request(unknown, null, null, isRaw: true, rawData: "data", printer: "NoSuchPrinter"));

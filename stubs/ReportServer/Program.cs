@@ -44,6 +44,7 @@ namespace braneTra.ReportServer
         {
             var request = context.Request;
             var path = request.Url.AbsolutePath;
+            var action = path.Substring(path.LastIndexOf('/') + 1);
             Console.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery);
             try
             {
@@ -54,18 +55,20 @@ namespace braneTra.ReportServer
                 }
                 if (path.Contains("/signalr/"))
                 {
-                    Hub(context, path.Substring(path.LastIndexOf('/') + 1), body);
+                    Hub(context, action, body);
                 }
-                else if (request.HttpMethod == "GET" && path.EndsWith("/notifications"))
+                else if (request.HttpMethod == "GET" && action == "notifications")
                 {
+                    string listed;
                     lock (sync)
                     {
-                        Reply(context, 200, "application/json", notices.ToString());
+                        listed = notices.ToString();
                     }
+                    Reply(context, 200, "application/json", listed);
                 }
                 else if (path.Contains("/api/srdirectfilter/"))
                 {
-                    Filter(context, path.Substring(path.LastIndexOf('/') + 1), body);
+                    Filter(context, action, body);
                 }
                 else if (request.HttpMethod == "POST" && request.QueryString["selectedReport"] != null)
                 {
