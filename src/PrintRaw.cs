@@ -112,14 +112,16 @@ namespace braneTra.DirectPrinting
                     request.ContentLength = dataBytes.Length;
 
                     // The body must be fully written and the stream closed before
-                    // GetResponseAsync, or the request is never sent.
-                    Stream postData = request.GetRequestStream();
-                    postData.Write(dataBytes, 0, dataBytes.Length);
-                    postData.Close();
+                    // GetResponse, or the request is never sent.
+                    using (Stream postData = request.GetRequestStream())
+                    {
+                        postData.Write(dataBytes, 0, dataBytes.Length);
+                    }
                     result.ReportId = parameter.ReportId;
 
                     await logs.WriteAsync("Get the file from server");
-                    using (WebResponse response = await request.GetResponseAsync())
+                    // Timeout applies only to the synchronous GetResponse.
+                    using (WebResponse response = request.GetResponse())
                     {
                         // Only an exact "application/octet-stream" content type is printed. Any
                         // other type, including one with parameters, leaves Success at its default
@@ -144,13 +146,19 @@ namespace braneTra.DirectPrinting
                                     if (ps.IsValid)
                                     {
                                         await logs.WriteAsync(string.Format("Printer Resolution: X:{0} Y:{1}", ps.DefaultPageSettings.PrinterResolution.X, ps.DefaultPageSettings.PrinterResolution.Y));
-                                        // First() throws when the driver lists no resolution with
-                                        // positive X and Y, and unlike PrintReport this is not
-                                        // caught, so the whole job fails before any byte is sent.
-                                        PrinterResolution minResolution = ps.PrinterResolutions.OfType<PrinterResolution>().Where(x => x.X > 0 && x.Y > 0).OrderBy(r => r.X).ThenBy(r => r.Y).First();
-                                        PrinterResolution maxResolution = ps.PrinterResolutions.OfType<PrinterResolution>().Where(x => x.X > 0 && x.Y > 0).OrderByDescending(r => r.X).ThenByDescending(r => r.Y).First();
-                                        await logs.WriteAsync(string.Format("Max Resolution: X:{0} Y:{1}", maxResolution.X, maxResolution.Y));
-                                        await logs.WriteAsync(string.Format("Min Resolution: X:{0} Y:{1}", minResolution.X, minResolution.Y));
+                                        // Reading resolutions is for logging only; First() throws
+                                        // when the driver lists no resolution with positive X and
+                                        // Y, and as in PrintReport that failure is ignored here.
+                                        try
+                                        {
+                                            PrinterResolution minResolution = ps.PrinterResolutions.OfType<PrinterResolution>().Where(x => x.X > 0 && x.Y > 0).OrderBy(r => r.X).ThenBy(r => r.Y).First();
+                                            PrinterResolution maxResolution = ps.PrinterResolutions.OfType<PrinterResolution>().Where(x => x.X > 0 && x.Y > 0).OrderByDescending(r => r.X).ThenByDescending(r => r.Y).First();
+                                            await logs.WriteAsync(string.Format("Max Resolution: X:{0} Y:{1}", maxResolution.X, maxResolution.Y));
+                                            await logs.WriteAsync(string.Format("Min Resolution: X:{0} Y:{1}", minResolution.X, minResolution.Y));
+                                        }
+                                        catch
+                                        {
+                                        }
                                     }
                                     else
                                     {
@@ -298,11 +306,13 @@ namespace braneTra.DirectPrinting
         {
             IntPtr pBytes;
             Int32 dwCount;
-            // How many characters are in the string?
-            dwCount = szString.Length;
             // Assume that the printer is expecting ANSI text, and then convert
             // the string to ANSI text.
-            pBytes = Marshal.StringToCoTaskMemAnsi(szString);
+            byte[] bytes = Encoding.Default.GetBytes(szString);
+            // How many bytes does the ANSI text take? A character may take more than one.
+            dwCount = bytes.Length;
+            pBytes = Marshal.AllocCoTaskMem(dwCount);
+            Marshal.Copy(bytes, 0, pBytes, dwCount);
             // Send the converted ANSI string to the printer.
             var success = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
             Marshal.FreeCoTaskMem(pBytes);

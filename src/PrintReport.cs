@@ -53,14 +53,16 @@ namespace braneTra.DirectPrinting
                 byte[] dataBytes = Encoding.UTF8.GetBytes(data);
                 request.ContentLength = dataBytes.Length;
 
-                Stream postData = request.GetRequestStream();
-                postData.Write(dataBytes, 0, dataBytes.Length);
-                postData.Close();
+                using (Stream postData = request.GetRequestStream())
+                {
+                    postData.Write(dataBytes, 0, dataBytes.Length);
+                }
 
                 result.ReportId = parameter.ReportId;
 
                 await logs.WriteAsync("Get the file from server");
-                using (WebResponse response = await request.GetResponseAsync())
+                // Timeout applies only to the synchronous GetResponse.
+                using (WebResponse response = request.GetResponse())
                 {
                     // Only an exact "application/pdf" response is printed; anything else returns
                     // Success false with no message.
@@ -202,14 +204,13 @@ namespace braneTra.DirectPrinting
                 string[] sMargins = margin.Split(' ');
                 if (sMargins.Length == 4)
                 {
-                    // Non-numeric parts throw FormatException. The four numbers are rotated when
-                    // passed to Margins(left, right, top, bottom): the first value becomes the
-                    // bottom margin.
+                    // Non-numeric parts throw FormatException. The four numbers are left, right,
+                    // top and bottom, the order of Margins(left, right, top, bottom).
                     int marginleft = Convert.ToInt32(sMargins[0]);
                     int marginright = Convert.ToInt32(sMargins[1]);
                     int marginwidth = Convert.ToInt32(sMargins[2]);
                     int marginheight = Convert.ToInt32(sMargins[3]);
-                    settings.Settings.DefaultPageSettings.Margins = new Margins(marginright, marginwidth, marginheight, marginleft);
+                    settings.Settings.DefaultPageSettings.Margins = new Margins(marginleft, marginright, marginwidth, marginheight);
                 }
                 else
                 {

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in printer: a CUPS queue whose device writes each job to a file a test can read, with a
-# PPD that lists resolutions, set as the default destination. Debian's CUPS drops raw jobs sent to
+# generic PPD, set as the default destination. Debian's CUPS drops raw jobs sent to
 # a file: device unwritten, so the device is the small backend "srfile", which writes the job's
 # bytes (filtered or raw) to the file its URI names.
 # Usage: stubs/printer.sh [queue] [output file]   (as root; defaults SrPrinter, /tmp/SrPrinter.prn)
@@ -26,3 +26,11 @@ lpadmin -d "$queue"
 cupsenable "$queue"
 cupsaccept "$queue"
 echo "queue $queue writes to $out"
+# A second queue, ${queue}Draft, whose driver names its resolutions without dpi values.
+draft="$(dirname "$out")/${queue}Draft.prn"
+{ cat "/etc/cups/ppd/$queue.ppd"; printf '%s\n' '*OpenUI *Resolution/Print Quality: PickOne' '*DefaultResolution: Draft' \
+    '*Resolution Draft/Draft: ""' '*Resolution Normal/Normal: ""' '*CloseUI: *Resolution'; } > "/tmp/${queue}Draft.ppd"
+lpadmin -p "${queue}Draft" -E -v "srfile:$draft" -P "/tmp/${queue}Draft.ppd"
+cupsenable "${queue}Draft"
+cupsaccept "${queue}Draft"
+echo "queue ${queue}Draft writes to $draft"

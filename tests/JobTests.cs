@@ -143,6 +143,9 @@ namespace braneTra.DirectPrinting.Tests
             var text = PrintedText();
             Assert.Contains("Report: SalesInvoice", text);
             Assert.Contains("strCity Equal To Paris", text);
+            // The report's margins are "10 20 30 40", left first: its text starts 10 units in.
+            var shownAt = Regex.Match(Encoding.ASCII.GetString(PrintedBytes()), @"(\S+) \S+ Tm");
+            Assert.Equal(10, (int)double.Parse(shownAt.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         [Fact]
@@ -179,6 +182,11 @@ namespace braneTra.DirectPrinting.Tests
             Run(Request(id, null, Criteria("Paris", "Rome"), isRaw: true));
             Assert.True((bool)Notice(id)["Success"]);
             Assert.Equal(Encoding.ASCII.GetBytes("strCity Equal To Paris\r\nstrCity Equal To Rome\r\n"), PrintedBytes());
+
+            // A driver that lists no resolution in dpi still prints.
+            var draft = Guid.NewGuid().ToString();
+            Run(Request(draft, null, Criteria("Paris"), isRaw: true, printer: "SrPrinterDraft"));
+            Assert.True((bool)Notice(draft)["Success"]);
         }
 
         [Fact]
@@ -190,6 +198,14 @@ namespace braneTra.DirectPrinting.Tests
             Run(Request(id, null, null, isRaw: true, rawData: label));
             Assert.True((bool)Notice(id)["Success"]);
             Assert.Equal(Encoding.ASCII.GetBytes(label), PrintedBytes());
+
+            // Characters that take more than one byte as ANSI text are all sent.
+            File.Delete(Printed);
+            var wide = Guid.NewGuid().ToString();
+            var text = "^XA^FDGrüße é^FS^XZ";
+            Run(Request(wide, null, null, isRaw: true, rawData: text));
+            Assert.True((bool)Notice(wide)["Success"]);
+            Assert.Equal(Encoding.Default.GetBytes(text), PrintedBytes());
         }
 
         [Fact]
