@@ -140,7 +140,7 @@ namespace braneTra.DirectPrinting
                 string metadata = document.Metadata.Data;
                 string margin = "";
                 string padding = "";
-                string lanscape = "";
+                string landscape = "";
                 string paperkind = "";
                 string pageheight = "";
                 string pagewidth = "";
@@ -170,7 +170,7 @@ namespace braneTra.DirectPrinting
                         }
                         else if (keyvalue[0] == "Landscape")
                         {
-                            lanscape = keyvalue[1];
+                            landscape = keyvalue[1];
                         }
                         else if (keyvalue[0] == "PaperKind")
                         {
@@ -189,11 +189,11 @@ namespace braneTra.DirectPrinting
                
                 // Any value other than "0" or "1", including a missing one, lets the orientation
                 // be chosen per page.
-                if (lanscape == "0")
+                if (landscape == "0")
                 {
                     settings.PageOrientation = PdfPrintPageOrientation.Portrait;
                 }
-                else if (lanscape == "1")
+                else if (landscape == "1")
                 {
                     settings.PageOrientation = PdfPrintPageOrientation.Landscape;
                 }
@@ -208,9 +208,9 @@ namespace braneTra.DirectPrinting
                     // top and bottom, the order of Margins(left, right, top, bottom).
                     int marginleft = Convert.ToInt32(sMargins[0]);
                     int marginright = Convert.ToInt32(sMargins[1]);
-                    int marginwidth = Convert.ToInt32(sMargins[2]);
-                    int marginheight = Convert.ToInt32(sMargins[3]);
-                    settings.Settings.DefaultPageSettings.Margins = new Margins(marginleft, marginright, marginwidth, marginheight);
+                    int margintop = Convert.ToInt32(sMargins[2]);
+                    int marginbottom = Convert.ToInt32(sMargins[3]);
+                    settings.Settings.DefaultPageSettings.Margins = new Margins(marginleft, marginright, margintop, marginbottom);
                 }
                 else
                 {

@@ -28,9 +28,9 @@ namespace braneTra.DirectPrinting
             ShowWindow(GetConsoleWindow(), 0);
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
             var logs = new LogWriter(currentDir, DateTime.Now.ToString("yyyyMMdd"), "");
-            var log = new LogMaintenance(currentDir);
+            var logMaintenance = new LogMaintenance(currentDir);
             // Runs before the new job starts logging.
-            log.Clean();
+            logMaintenance.Clean();
 
             try
             {

@@ -84,7 +84,7 @@ namespace braneTra.DirectPrinting
                 {
                     // The filter is removed only after it has been read, so a failed fetch never
                     // deletes it.
-                    DeletetParameter(param);
+                    DeleteParameter(param);
                 }
             }
             else
@@ -141,12 +141,12 @@ namespace braneTra.DirectPrinting
         /// Deletes the stored filter unless the RetainFilter app setting parses to a non-zero
         /// integer.
         /// </summary>
-        public void DeletetParameter(SrReportParameter param)
+        public void DeleteParameter(SrReportParameter param)
         {
-            var Retain = System.Configuration.ConfigurationManager.AppSettings.Get("RetainFilter");
+            var retainSetting = System.Configuration.ConfigurationManager.AppSettings.Get("RetainFilter");
             var retain = 0;
             // A missing or non-numeric setting counts as 0, so the filter is deleted.
-            if (!int.TryParse(Retain, out retain))
+            if (!int.TryParse(retainSetting, out retain))
             {
                 retain = 0;
             }

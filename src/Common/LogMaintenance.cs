@@ -20,20 +20,20 @@ namespace braneTra.DirectPrinting.Common
         {
             try
             {
-                var cdt = DateTime.Now;
+                var now = DateTime.Now;
 
                 if (Directory.Exists(_path))
                 {
                     string[] filePaths = Directory.GetFiles(_path, "*.txt");
 
-                    foreach (var t in filePaths)
+                    foreach (var filePath in filePaths)
                     {
-                        var fi = new FileInfo(t);
-                        var dt = fi.CreationTime;
-                        var ts = cdt.Subtract(dt);
+                        var fi = new FileInfo(filePath);
+                        var created = fi.CreationTime;
+                        var age = now.Subtract(created);
                         // Days is the whole-day part, so a file is removed only after at least
                         // three full days since creation.
-                        if (ts.Days > 2) fi.Delete();
+                        if (age.Days > 2) fi.Delete();
                     }
                 }
             } catch { }

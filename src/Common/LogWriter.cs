@@ -14,7 +14,7 @@ namespace braneTra.DirectPrinting.Common
         private string fileName;
         private string _processName;
 
-        TextFileWriter lw = new TextFileWriter();
+        TextFileWriter fileWriter = new TextFileWriter();
 
         public LogWriter(string path, string logFileName, string processName = "")
         {
@@ -37,7 +37,7 @@ namespace braneTra.DirectPrinting.Common
             else
                 log = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff") + " " + log; 
                     
-            await lw.WriteAsync(fileName, log).ConfigureAwait(false);
+            await fileWriter.WriteAsync(fileName, log).ConfigureAwait(false);
         }
 
         public async Task WriteAsyncWithoutTimeStamp(string log)
@@ -45,7 +45,7 @@ namespace braneTra.DirectPrinting.Common
             if (_processName != "")
                 log =  "[" + _processName.ToString() + "] " + log;
 
-            await lw.WriteAsync(fileName, log).ConfigureAwait(false);
+            await fileWriter.WriteAsync(fileName, log).ConfigureAwait(false);
         }
 
         private void PrepareDirectory(string Path)
