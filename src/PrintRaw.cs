@@ -200,7 +200,7 @@ namespace braneTra.DirectPrinting
                     logs.WriteAsync(ex.InnerException.Message).Wait();
                 }
                 result.Success = false;
-                result.Message = ex.Message.ToString();
+                result.Message = ex.Message;
             }
             return result;
         }
@@ -208,7 +208,7 @@ namespace braneTra.DirectPrinting
         // Send a byte array to a printer
         private static bool SendBytesToPrinter(string szPrinterName, IntPtr pBytes, Int32 dwCount)
         {
-            Int32 dwError = 0, dwWritten = 0;
+            Int32 dwWritten = 0;
             IntPtr hPrinter = new IntPtr(0);
             DOCINFOA di = new DOCINFOA();
             bool bSuccess = false;
@@ -234,11 +234,6 @@ namespace braneTra.DirectPrinting
                 }
                 ClosePrinter(hPrinter);
             }
-            if (bSuccess == false)
-            {
-                // dwError is read only when the job failed and is not returned to the caller.
-                dwError = Marshal.GetLastWin32Error();
-            }
             return bSuccess;
         }
 
@@ -250,9 +245,6 @@ namespace braneTra.DirectPrinting
         /// <returns></returns>
         private static bool SendFileToPrinter(string szPrinterName, MemoryStream ms)
         {
-            // Open the MemoryStream through a BinaryReader for easy reading.
-            BinaryReader br = new BinaryReader(ms);
-            Byte[] bytes = new Byte[ms.Length];
             bool success = false;
             // Unmanaged pointer.
             IntPtr ptrUnmanagedBytes = new IntPtr(0);

@@ -119,7 +119,7 @@ namespace braneTra.DirectPrinting
                     logs.WriteAsync(ex.InnerException.Message).Wait();
                 }
                 result.Success = false;
-                result.Message = ex.Message.ToString();
+                result.Message = ex.Message;
             }
             return result;
         }

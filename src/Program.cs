@@ -44,12 +44,12 @@ namespace braneTra.DirectPrinting
                     var commFunction = new SrFunction();
                     if (args.Length == 1)
                     {
-                        await logs.WriteAsync(args[0].ToString());
+                        await logs.WriteAsync(args[0]);
                     }
                     else if (args.Length == 2)
                     {
-                        await logs.WriteAsync(args[0].ToString());
-                        await logs.WriteAsync(args[1].ToString());
+                        await logs.WriteAsync(args[0]);
+                        await logs.WriteAsync(args[1]);
                     }
                     await logs.WriteAsync("Parameters");
                     var parameter = commFunction.GetRequestParameter(args);

@@ -167,9 +167,9 @@ namespace braneTra.DirectPrinting
                     {
                         intDirectFilterId = intDirectFilterId
                     });
-                    byte[] buf = System.Text.Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(parameter));
+                    byte[] buf = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(parameter));
                     request.ContentLength = buf.Length;
-                    using (System.IO.Stream PostData = request.GetRequestStream())
+                    using (Stream PostData = request.GetRequestStream())
                     {
                         PostData.Write(buf, 0, buf.Length);
                     }

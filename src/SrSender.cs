@@ -85,8 +85,6 @@ namespace braneTra.DirectPrinting
             // When not connected, the result is only logged, never sent.
             if (connection.State == ConnectionState.Connected)
             {
-                var groups = new List<String>();
-                groups.Add(strSessionId);
                 // Send
                 await this.proxy.Invoke("SendToAll", "srDirectPrintCallback", result).ContinueWith(task =>
                 {

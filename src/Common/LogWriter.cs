@@ -33,7 +33,7 @@ namespace braneTra.DirectPrinting.Common
         public async Task WriteAsync(string log)
         {
             if (_processName != "")
-                log = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff") + " [" + _processName.ToString() + "] " + log;
+                log = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff") + " [" + _processName + "] " + log;
             else
                 log = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff") + " " + log; 
                     
@@ -43,7 +43,7 @@ namespace braneTra.DirectPrinting.Common
         public async Task WriteAsyncWithoutTimeStamp(string log)
         {
             if (_processName != "")
-                log =  "[" + _processName.ToString() + "] " + log;
+                log =  "[" + _processName + "] " + log;
 
             await fileWriter.WriteAsync(fileName, log).ConfigureAwait(false);
         }
