@@ -18,7 +18,7 @@ namespace braneTra.DirectPrinting
     /// </summary>
     public class PrintRaw
     {
-        // Structure and API declarions:
+        // Structure and API declarations:
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private class DOCINFOA
         {
@@ -95,7 +95,6 @@ namespace braneTra.DirectPrinting
                         request = (HttpWebRequest)WebRequest.Create(replacepath);
                     }
                     request.Method = "POST";
-                    // Timeout is in milliseconds: 300000 ms is 5 minutes.
                     request.Timeout = 300000; //5 Mins
                     request.Headers[HttpRequestHeader.Authorization] = parameter.Token;
                     request.ContentType = "application/json; charset=utf-8";
